@@ -69,7 +69,7 @@ namespace TORLANEX.PublicApiDemoForm
                 // status code needs to be int else ... error ... see:
                 // http://stackoverflow.com/questions/15039200/combine-int-and-string-in-one-line-using-c-sharp
                 message.Messages = (int) respMessage.StatusCode + " " + respMessage.StatusCode;
-                // RunDate and Messages change only when a response arrived.
+                // RunDate changes only when a response arrived.
                 message.RunDate = DateTime.Now;
             }
             // I had to write this code as several times I received an exception stating
@@ -78,7 +78,8 @@ namespace TORLANEX.PublicApiDemoForm
             catch (AggregateException ae)
             {
                 // Handle returns true for every inner exception, so no network failure leaves this
-                // method; respMessage stays null and the result processor is skipped.
+                // method; the reason goes into Messages, respMessage stays null and the result
+                // processor is skipped.
                 ae.Handle(ex =>
                 {
                     string exceptionMessage = $"Exception processing http call: '{ex.Message}'!";
@@ -92,6 +93,8 @@ namespace TORLANEX.PublicApiDemoForm
 
                         exInner = exInner.InnerException;
                     }
+
+                    message.Messages = exceptionMessage;
 
                     return true;
                 });
