@@ -39,9 +39,9 @@ namespace TORLANEX.PublicApiDemoForm
             });
 
             var urlBox = new TextBox();
-            urlBox.DataBindings.Add("Text", message, "Url", false, DataSourceUpdateMode.OnPropertyChanged);
+            Bind(urlBox, "Url", DataSourceUpdateMode.OnPropertyChanged);
             var bodyBox = new TextBox { Multiline = true, ScrollBars = ScrollBars.Both, AcceptsReturn = true };
-            bodyBox.DataBindings.Add("Text", message, "RequestBody", false, DataSourceUpdateMode.OnPropertyChanged);
+            Bind(bodyBox, "RequestBody", DataSourceUpdateMode.OnPropertyChanged);
             var headersGrid = new DataGridView
             {
                 DataSource = message.RequestHeaders,
@@ -51,12 +51,12 @@ namespace TORLANEX.PublicApiDemoForm
             var sendButton = new Button { Text = "Send", AutoSize = true };
             sendButton.Click += Guarded(Send);
             var messagesLabel = new Label { AutoSize = true };
-            messagesLabel.DataBindings.Add("Text", message, "Messages");
+            Bind(messagesLabel, "Messages", DataSourceUpdateMode.Never);
             var sendRow = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill };
             sendRow.Controls.AddRange(new Control[] { sendButton, messagesLabel });
 
             var responseBox = new TextBox { Multiline = true, ScrollBars = ScrollBars.Both, ReadOnly = true };
-            responseBox.DataBindings.Add("Text", message, "Response");
+            Bind(responseBox, "Response", DataSourceUpdateMode.Never);
             var historyList = new ListBox { DataSource = history };
 
             var table = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2 };
@@ -70,6 +70,19 @@ namespace TORLANEX.PublicApiDemoForm
             AddRow(table, "Response", responseBox, 35);
             AddRow(table, "History", historyList, 20);
             Controls.Add(table);
+        }
+
+        private void Bind(Control control, string member, DataSourceUpdateMode mode)
+        {
+            var binding = control.DataBindings.Add("Text", message, member, false, mode);
+            // Mono's bindings don't follow PropertyChanged, so each one reads its property anew.
+            message.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == member)
+                {
+                    binding.ReadValue();
+                }
+            };
         }
 
         private static void AddRow(TableLayoutPanel table, string caption, Control control, float percent)
