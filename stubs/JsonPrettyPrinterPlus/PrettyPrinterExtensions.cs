@@ -13,11 +13,6 @@ namespace JsonPrettyPrinterPlus
         /// </summary>
         public static string PrettyPrintJson(this string json)
         {
-            if (string.IsNullOrWhiteSpace(json))
-            {
-                return json;
-            }
-
             try
             {
                 return JToken.Parse(json).ToString(Formatting.Indented);
